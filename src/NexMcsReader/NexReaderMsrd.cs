@@ -463,10 +463,9 @@ namespace NexMcsReader
     {
       foreach (var item in eventData.Entities.GetItems())
       {
-        // An entity whose samples are wider than 4 bytes ends this whole event stream, not only
-        // that entity, so later entities in the stream are also dropped.
+        // An entity whose samples are wider than 4 bytes is skipped; later entities are still read.
         if (item.Value.RawDataBytes > 4)
-          return;
+          continue;
 
         Marker strt = new Marker();
         string variableName = FixName(eventData.Label + " (" + item.Value.Label + ")");
