@@ -117,33 +117,27 @@ namespace NexFileCsharp
     long RecordingEnd()
     {
       long end = 0;
-      foreach (var nr in NeuronVariables)
-        end = Math.Max(end, LastTick(nr.Timestamps, nr.TimestampFrequency));
-      foreach (var wf in WaveformVariables)
-        end = Math.Max(end, LastTick(wf.Timestamps, wf.TimestampFrequency));
-      foreach (var marker in MarkerVariables)
-        end = Math.Max(end, LastTick(marker.Timestamps, marker.TimestampFrequency));
+      foreach (var variable in NeuronVariables.Concat<TimestampedVariable>(WaveformVariables).Concat(MarkerVariables))
+      {
+        if (variable.Timestamps.Count > 0)
+          end = Math.Max(end, TimestampScaling.Rescale(variable.Timestamps.Max(), variable.TimestampFrequency, TimestampFrequency));
+      }
       foreach (var cont in ContinuousVariables)
       {
         int last = cont.FragmentStartsTimestamps.Count - 1;
         if (last < 0 || cont.SamplingFrequency <= 0)
           continue;
         long lastValues = cont.Values.Count - cont.FragmentStartsIndexes[last];
-        long start = Timestamps.Rescale(cont.FragmentStartsTimestamps[last], cont.FragmentTimestampsFrequency, TimestampFrequency);
+        long start = TimestampScaling.Rescale(cont.FragmentStartsTimestamps[last], cont.FragmentTimestampsFrequency, TimestampFrequency);
         end = Math.Max(end, start + (long)Math.Round((lastValues - 1) / cont.SamplingFrequency * TimestampFrequency));
       }
       return end;
     }
 
-    long LastTick(List<long> timestamps, double frequency)
-    {
-      return timestamps.Count == 0 ? 0 : Timestamps.Rescale(timestamps.Max(), frequency, TimestampFrequency);
-    }
-
     void WriteTimestamps(BinaryWriter writer, List<long> timestamps, double frequency)
     {
       foreach (long ts in timestamps)
-        writer.Write(Timestamps.Rescale(ts, frequency, TimestampFrequency));
+        writer.Write(TimestampScaling.Rescale(ts, frequency, TimestampFrequency));
     }
 
     static void WriteHeader(BinaryWriter writer, int type, string name, long count, double samplingFrequency,

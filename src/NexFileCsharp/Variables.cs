@@ -14,7 +14,7 @@ namespace NexFileCsharp
   /// <summary>
   /// Rescales timestamps from one timestamp frequency to another.
   /// </summary>
-  public static class Timestamps
+  public static class TimestampScaling
   {
     public static long Rescale(long timestamp, double fromFrequency, double toFrequency)
     {
@@ -31,9 +31,9 @@ namespace NexFileCsharp
   }
 
   /// <summary>
-  /// A neuron: a list of spike timestamps in ticks of TimestampFrequency.
+  /// A variable with its own timestamps in ticks of TimestampFrequency.
   /// </summary>
-  public class Neuron
+  public abstract class TimestampedVariable
   {
     public string Name { get; set; } = "";
     public double TimestampFrequency { get; set; }
@@ -41,29 +41,27 @@ namespace NexFileCsharp
 
     public void SetTimestampsToFrequency(double frequency)
     {
-      NexFileCsharp.Timestamps.Rescale(Timestamps, TimestampFrequency, frequency);
+      TimestampScaling.Rescale(Timestamps, TimestampFrequency, frequency);
       TimestampFrequency = frequency;
     }
   }
 
   /// <summary>
+  /// A neuron: a list of spike timestamps.
+  /// </summary>
+  public class Neuron : TimestampedVariable
+  {
+  }
+
+  /// <summary>
   /// Waveforms: one timestamp per wave and NPointsWave values per wave, wave after wave.
   /// </summary>
-  public class Waveform
+  public class Waveform : TimestampedVariable
   {
-    public string Name { get; set; } = "";
-    public double TimestampFrequency { get; set; }
     public double SamplingFrequency { get; set; }
     public double ADtoUnitsCoefficient { get; set; } = 1;
     public ulong NPointsWave { get; set; }
-    public List<long> Timestamps { get; } = new List<long>();
     public List<float> Values { get; } = new List<float>();
-
-    public void SetTimestampsToFrequency(double frequency)
-    {
-      NexFileCsharp.Timestamps.Rescale(Timestamps, TimestampFrequency, frequency);
-      TimestampFrequency = frequency;
-    }
   }
 
   /// <summary>
@@ -82,7 +80,7 @@ namespace NexFileCsharp
 
     public void SetTimestampsToFrequency(double frequency)
     {
-      Timestamps.Rescale(FragmentStartsTimestamps, FragmentTimestampsFrequency, frequency);
+      TimestampScaling.Rescale(FragmentStartsTimestamps, FragmentTimestampsFrequency, frequency);
       FragmentTimestampsFrequency = frequency;
     }
   }
@@ -90,17 +88,8 @@ namespace NexFileCsharp
   /// <summary>
   /// A marker: timestamps with one uint value per timestamp in each named field.
   /// </summary>
-  public class Marker
+  public class Marker : TimestampedVariable
   {
-    public string Name { get; set; } = "";
-    public double TimestampFrequency { get; set; }
-    public List<long> Timestamps { get; } = new List<long>();
     public List<Tuple<string, List<uint>>> MarkerFields { get; } = new List<Tuple<string, List<uint>>>();
-
-    public void SetTimestampsToFrequency(double frequency)
-    {
-      NexFileCsharp.Timestamps.Rescale(Timestamps, TimestampFrequency, frequency);
-      TimestampFrequency = frequency;
-    }
   }
 }
