@@ -108,6 +108,10 @@ namespace NexMcsReader
         // exceptions thrown outside this method.
         return false;
       }
+      finally
+      {
+        _Reader?.FileClose();
+      }
     }
    
     void OnBytes(long bytes)

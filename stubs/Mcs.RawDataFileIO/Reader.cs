@@ -41,6 +41,15 @@ namespace Mcs.RawDataFileIO
       }
     }
 
+    /// <summary>
+    /// Releases what FileOpen loaded; the stand-in reads the whole file at once, so no handle stays.
+    /// </summary>
+    public void FileClose()
+    {
+      _Items.Clear();
+      _Positions.Clear();
+    }
+
     public void SetReaderPosition(long position, Guid streamGuid, int entityId)
     {
       _Positions[(streamGuid, entityId)] = (int)position;
