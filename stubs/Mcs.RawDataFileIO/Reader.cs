@@ -18,11 +18,15 @@ namespace Mcs.RawDataFileIO
     Dictionary<(Guid, int), JArray> _Items = new Dictionary<(Guid, int), JArray>();
     Dictionary<(Guid, int), int> _Positions = new Dictionary<(Guid, int), int>();
 
+    // Held open from FileOpen to FileClose, as a reader that reads on demand holds its file.
+    FileStream _File;
+
     static readonly string[] _StreamKinds = { "AnalogStreams", "TimeStampStreams", "SegmentStreams", "EventStreams" };
 
     public void FileOpen(string path)
     {
-      JObject root = JObject.Parse(File.ReadAllText(path));
+      _File = File.OpenRead(path);
+      JObject root = JObject.Parse(new StreamReader(_File).ReadToEnd());
       if (!(root["FileHeader"] is JObject fileHeader) || !(root["Recordings"] is JArray recordings))
         throw new InvalidDataException("not a recording file: FileHeader or Recordings is missing");
 
@@ -42,10 +46,12 @@ namespace Mcs.RawDataFileIO
     }
 
     /// <summary>
-    /// Releases what FileOpen loaded; the stand-in reads the whole file at once, so no handle stays.
+    /// Releases the file and what FileOpen loaded.
     /// </summary>
     public void FileClose()
     {
+      _File?.Dispose();
+      _File = null;
       _Items.Clear();
       _Positions.Clear();
     }

@@ -177,10 +177,18 @@ namespace NexMcsReader.Tests
     [Fact]
     public void LibraryCallReportsSuccessAndFailure()
     {
-      var (ok, reporter, path) = ConvertInProcess(Path.Combine(AppContext.BaseDirectory, "example-recording.json"));
+      string example = Path.Combine(AppContext.BaseDirectory, "example-recording.json");
+      var (ok, reporter, path) = ConvertInProcess(example);
       Assert.True(ok);
       Assert.Equal((200L, path), reporter._Reports.Last());
       Assert.True(File.Exists(path));
+      // The recording is closed again, also after an error.
+      File.Open(example, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
+      string twoRecordings = Path.Combine(_Dir, "two.json");
+      File.WriteAllText(twoRecordings, "{ \"FileHeader\": {}, \"Recordings\": [ {}, {} ] }");
+      (ok, reporter, path) = ConvertInProcess(twoRecordings);
+      Assert.Equal((false, 250L), (ok, reporter._Reports.Last().Item1));
+      File.Open(twoRecordings, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
 
       (ok, reporter, path) = ConvertInProcess(Path.Combine(_Dir, "missing.json"));
       Assert.False(ok);
