@@ -9,7 +9,7 @@ namespace NexMcsReader
     static void Main(string[] args)
     {
       AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(UnhandledExceptionTrapper);
-      string guiFileName = "";
+      string progressFileName = "";
 
       if (args.Length == 0)
       {
@@ -22,11 +22,11 @@ namespace NexMcsReader
         // A second argument of the form "@path" names the progress file. Anything with 2
         // characters or fewer is ignored.
         if (arg2.Length > 2 && arg2.StartsWith("@"))
-          guiFileName = arg2.Substring(1);
+          progressFileName = arg2.Substring(1);
       }
       try
       {
-        var converter = new NexReaderMsrd(new ProgressReporterViaFile(guiFileName), true);
+        var converter = new NexReaderMsrd(new ProgressReporterViaFile(progressFileName), true);
         string tempPath = Path.GetTempPath();
         string tempFileName = Guid.NewGuid().ToString() + ".nex5";
         string nexFilePath = Path.Combine(tempPath, tempFileName);
@@ -55,11 +55,11 @@ namespace NexMcsReader
   class ProgressReporterViaFile : IReporting
   {
     public int _PrevPercentDone;
-    public string _NexTempFilePath = "";
+    public string _ProgressFilePath = "";
 
     public ProgressReporterViaFile(string thePath)
     {
-      _NexTempFilePath = thePath;
+      _ProgressFilePath = thePath;
     }
 
     public void ReportProgress(long percent, string message)
@@ -68,9 +68,9 @@ namespace NexMcsReader
       {
         // When no path is given or the file does not exist, nothing is reported. The file is never
         // created here.
-        if (_NexTempFilePath.Length == 0)
+        if (_ProgressFilePath.Length == 0)
           return;
-        if (!File.Exists(_NexTempFilePath))
+        if (!File.Exists(_ProgressFilePath))
           return;
 
         int percentDone = (int)percent;
@@ -81,7 +81,7 @@ namespace NexMcsReader
 
         string marks = new string('+', percentDone - _PrevPercentDone);
         _PrevPercentDone = percentDone;
-        using (StreamWriter sw = File.AppendText(_NexTempFilePath))
+        using (StreamWriter sw = File.AppendText(_ProgressFilePath))
         {
           sw.Write(marks);
         }
