@@ -8,7 +8,7 @@ namespace NexMcsReader
   {
     static void Main(string[] args)
     {
-      AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(UnhandledExceptionTrapper);
+      AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionTrapper;
       string progressFileName = "";
 
       if (args.Length == 0)
