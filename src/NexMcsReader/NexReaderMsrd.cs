@@ -208,17 +208,17 @@ namespace NexMcsReader
         double fromRawToUvoltage = chan.ConversionFactor / 1000000000.0;
 
         string variableName = FixName(electrodeData.Label + " (" + chan.Label + ")");
-        Continuous wf = new Continuous { Name = variableName };
+        Continuous cont = new Continuous { Name = variableName };
 
-        wf.ADtoUnitsCoefficient = 1f;
-        wf.SamplingFrequency = samplingRate;
-        wf.FragmentTimestampsFrequency = 1000000;
-        _FileData.ContinuousVariables.Add(wf);
+        cont.ADtoUnitsCoefficient = 1f;
+        cont.SamplingFrequency = samplingRate;
+        cont.FragmentTimestampsFrequency = 1000000;
+        _FileData.ContinuousVariables.Add(cont);
 
         var meta = new JObject();
         meta["name"] = variableName;
         meta["type"] = "analog";
-        meta["sampling frequency"] = wf.SamplingFrequency;
+        meta["sampling frequency"] = cont.SamplingFrequency;
 
         _VariablesMeta.Add(meta);
 
@@ -236,12 +236,12 @@ namespace NexMcsReader
           // samples.
           if (data.Data.Length == 0)
             continue;
-          wf.FragmentStartsTimestamps.Add(data.TimeStamp);
+          cont.FragmentStartsTimestamps.Add(data.TimeStamp);
           // Each fragment start index is the count of samples collected before that chunk, which
           // ties the fragment to its timestamp.
-          wf.FragmentStartsIndexes.Add(wf.Values.Count);
+          cont.FragmentStartsIndexes.Add(cont.Values.Count);
           foreach (int val in data.Data)
-            wf.Values.Add((float)(val * fromRawToUvoltage));
+            cont.Values.Add((float)(val * fromRawToUvoltage));
 
           OnBytes(8 + 4 * data.Data.Length);
         }
@@ -261,8 +261,8 @@ namespace NexMcsReader
     void SetFileTimestampFrequency()
     {
       double maxFreq = 0;
-      foreach (var wf in _FileData.ContinuousVariables)
-        maxFreq = Math.Max(maxFreq, wf.SamplingFrequency);
+      foreach (var cont in _FileData.ContinuousVariables)
+        maxFreq = Math.Max(maxFreq, cont.SamplingFrequency);
       if (maxFreq == 0)
         maxFreq = 50000;
       else if (maxFreq < 50000)
@@ -274,12 +274,12 @@ namespace NexMcsReader
 
       _FileData.TimestampFrequency = maxFreq;
 
-      foreach (var wf in _FileData.ContinuousVariables)
-        wf.SetTimestampsToFrequency(_FileData.TimestampFrequency);
+      foreach (var cont in _FileData.ContinuousVariables)
+        cont.SetTimestampsToFrequency(_FileData.TimestampFrequency);
       foreach (var nr in _FileData.NeuronVariables)
         nr.SetTimestampsToFrequency(_FileData.TimestampFrequency);
-      foreach (var strt in _FileData.MarkerVariables)
-        strt.SetTimestampsToFrequency(_FileData.TimestampFrequency);
+      foreach (var marker in _FileData.MarkerVariables)
+        marker.SetTimestampsToFrequency(_FileData.TimestampFrequency);
       foreach (var wf in _FileData.WaveformVariables)
         wf.SetTimestampsToFrequency(_FileData.TimestampFrequency);
 
@@ -471,10 +471,10 @@ namespace NexMcsReader
         if (item.Value.RawDataBytes > 4)
           continue;
 
-        Marker strt = new Marker();
+        Marker marker = new Marker();
         string variableName = FixName(eventData.Label + " (" + item.Value.Label + ")");
-        strt.Name = variableName;
-        strt.TimestampFrequency = 1000000;
+        marker.Name = variableName;
+        marker.TimestampFrequency = 1000000;
 
         // The four field lists are filled in step with Timestamps, one entry per event, so their
         // counts always match.
@@ -482,11 +482,11 @@ namespace NexMcsReader
         var eventIDs = Tuple.Create("EventID", new List<uint>());
         var infos1 = Tuple.Create("Info1", new List<uint>());
         var infos2 = Tuple.Create("Info2", new List<uint>());
-        strt.MarkerFields.Add(durations);
-        strt.MarkerFields.Add(eventIDs);
-        strt.MarkerFields.Add(infos1);
-        strt.MarkerFields.Add(infos2);
-        _FileData.MarkerVariables.Add(strt);
+        marker.MarkerFields.Add(durations);
+        marker.MarkerFields.Add(eventIDs);
+        marker.MarkerFields.Add(infos1);
+        marker.MarkerFields.Add(infos2);
+        _FileData.MarkerVariables.Add(marker);
 
         JObject meta = new JObject();
         meta["name"] = variableName;
@@ -503,7 +503,7 @@ namespace NexMcsReader
           if (data == null)
             break;
 
-          strt.Timestamps.Add(data.TimeStamp);
+          marker.Timestamps.Add(data.TimeStamp);
           durations.Item2.Add((uint)data.Duration);
           eventIDs.Item2.Add((uint)data.EventID);
           // A missing or short Info array is written as 0 rather than leaving the field shorter
