@@ -40,18 +40,15 @@ namespace NexMcsReader
     {
       try
       {
-        string fileName = mcsFilePath;
-
-        if (!File.Exists(fileName))
+        if (!File.Exists(mcsFilePath))
           throw new ApplicationException("specified data file does not exist");
 
-        FileInfo fi = new FileInfo(fileName);
-        _FileLength = fi.Length;
+        _FileLength = new FileInfo(mcsFilePath).Length;
 
         _Watch.Start();
 
         _Reader = new Reader();
-        _Reader.FileOpen(fileName);
+        _Reader.FileOpen(mcsFilePath);
 
         ReportProgress(0, "opened file");
 
@@ -64,7 +61,7 @@ namespace NexMcsReader
 
         _FileData = new FileData();
 
-        FillFileMeta(fileName);
+        FillFileMeta(mcsFilePath);
 
         ReadAnalogData();
 
@@ -139,21 +136,8 @@ namespace NexMcsReader
 
     void FillFileMeta(string filePath)
     {
-      _FileData.Meta["file"] = new JObject();
-
       // The file header is serialized as JSON, and three writer fields are then added to it.
       _FileData.Meta["file"] = JObject.FromObject(_Reader.FileHdr);
-      var dict = new Dictionary<string, string>();
-      foreach (var prop in JObject.FromObject(_Reader.FileHdr))
-      {
-        dict[prop.Key] = prop.Value.ToString();
-      }
-
-      foreach (var item in dict)
-      {
-
-      }
-
       _FileData.Meta["file"]["DataFromFile"] = filePath;
       _FileData.Meta["file"]["WriterSoftwareName"] = "NexReaderMsrd";
       _FileData.Meta["file"]["WriterSoftwareBuildDate"] = BuildInfo.GetBuildDate().ToString("ddd MM/dd/yyyy HH:mm:ss.fff");
@@ -322,8 +306,7 @@ namespace NexMcsReader
         JObject meta = new JObject();
         meta["name"] = variableName;
         meta["probe"] = new JObject();
-        int wire = srcChan.ID;
-        meta["probe"]["wireNumber"] = wire;
+        meta["probe"]["wireNumber"] = srcChan.ID;
         meta["unitNumber"] = 0;
         meta["type"] = "spike timestamps";
 
@@ -407,8 +390,7 @@ namespace NexMcsReader
         if (electrodeSD.SourceChannels.Count != 1)
           throw new ApplicationException("invalid source channel data for GUID " + guid.ToString());
 
-        var item1 = electrodeSD.SourceChannels.First();
-        InfoChannel srcChan = item1.Value;
+        InfoChannel srcChan = electrodeSD.SourceChannels.First().Value;
         // Zero or negative values are rejected here because they would make the scaling or the
         // division below meaningless.
         if (srcChan.ConversionFactor <= 0 || srcChan.Tick <= 0)
@@ -416,7 +398,6 @@ namespace NexMcsReader
         double coeffToMv = srcChan.ConversionFactor / 1000000000.0;
         double samplingRate = 1000000.0 / srcChan.Tick;
         int rawDataBytes = srcChan.RawDataBytes;
-        string label = srcChan.Label;
         int chanID = srcChan.ID;
 
         string variableName = FixName(electrodeData.Label + " (" + electrodeSD.Label + ")");
@@ -433,8 +414,7 @@ namespace NexMcsReader
         meta["name"] = variableName;
         meta["hardware id"] = chanID;
         meta["probe"] = new JObject();
-        int wire = chanID;
-        meta["probe"]["wireNumber"] = wire;
+        meta["probe"]["wireNumber"] = chanID;
         meta["unitNumber"] = 0;
         meta["type"] = "waveforms";
 
